@@ -42,6 +42,17 @@ namespace LormeDor.iiko.Front.Tariffing
 
             PluginContext.Log.Info("Initializing Tariffing plugin");            
 
+            _pipe = new NamedPipeClientStream(".", Settings.Default.PipeName, PipeDirection.Out);
+            try
+            {
+                _pipe.Connect(3000);
+            }
+            catch (TimeoutException)
+            {
+                PluginContext.Log.Warn($"ACS pipe '{Settings.Default.PipeName}' doesn't answer, the plugin works without it");
+                _pipe = null;
+            }
+
             _observer = new Observer(_loader, _pipe);
             _subscriptions.Add(_observer);
 

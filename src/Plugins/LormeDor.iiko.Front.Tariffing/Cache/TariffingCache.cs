@@ -45,6 +45,10 @@ namespace LormeDor.iiko.Front.Tariffing.Cache
                     PluginContext.Log.Error(exc.ToString());
                 }
             }
+            else
+            {
+                _dictionary = new SerializableCache<Guid, List<TariffItem>>(_cacheFilePath);
+            }
 
             _subscription = PluginContext.Notifications.CafeSessionClosing.Subscribe(
                 x => ClearOnCafeClosing(x.Item1, x.Item2));

@@ -8,6 +8,7 @@ using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO.Pipes;
 using LormeDor.iiko.Front.Tariffing.PipeDto;
@@ -273,7 +274,7 @@ namespace LormeDor.iiko.Front.Tariffing
                                 PluginContext.Log.Info($"Current Tariff item: {JsonConvert.SerializeObject(curTariffItem)}");
                             }
                             var tariffTime = _loader.TariffTimeRelation[tariff.Product.Id];
-                            var timeDif = (int)Math.Ceiling((DateTime.Now - DateTime.Parse(curTariffItem.DateTime)).TotalMinutes);
+                            var timeDif = (int)Math.Ceiling((DateTime.Now - DateTime.ParseExact(curTariffItem.DateTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture)).TotalMinutes);
                             if (timeDif <= 0)
                             {
                                 PluginContext.Log.Info($"Penalty minutes less than {tariffTime} - '{timeDif}'");
@@ -349,7 +350,7 @@ namespace LormeDor.iiko.Front.Tariffing
                                                 if (finalPenaltySumm > 1 && _loader.TariffTimeRelation.ContainsKey(penaltyProduct.Id))
                                                 {
                                                     var nextTariffTime = _loader.TariffTimeRelation[penaltyProduct.Id];
-                                                    CheckProductForAddTariff(order, guest, guestOrderItem.Id, penaltyProduct.Id, penaltyProduct.Name, DateTime.Parse(curTariffItem.DateTime).AddMinutes(nextTariffTime).ToString("dd/MM/yyyy HH:mm:ss"));
+                                                    CheckProductForAddTariff(order, guest, guestOrderItem.Id, penaltyProduct.Id, penaltyProduct.Name, DateTime.ParseExact(curTariffItem.DateTime, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture).AddMinutes(nextTariffTime).ToString("dd/MM/yyyy HH:mm:ss"));
                                                     ProcessingOrder(order, OrdersTariffingsCache.GetAllItems(order.Id), operationService, false, guestOrderItem.Id);
                                                 }
                                                 else
