@@ -33,14 +33,17 @@ namespace Tariffing.Tests
             }
         }
 
-        [Fact]
-        public void StartWithoutRelationFilesWritesTemplatesAndRefuses()
+        [Theory]
+        [InlineData("tariffTimeRelations.json", "tariffPenaltyRelations.json")]
+        [InlineData("tariffTimeRelations.json")]
+        public void StartWithoutRelationFilesWritesTemplatesAndRefuses(params string[] missing)
         {
-            using (var front = new Front("tariffTimeRelations.json", "tariffPenaltyRelations.json"))
+            using (var front = new Front(missing))
             {
                 Assert.Throws<FileNotFoundException>(() => front.Start());
-                Assert.True(File.Exists(Path.Combine(Front.DataPath, "tariffTimeRelations.json")));
-                Assert.True(File.Exists(Path.Combine(Front.DataPath, "tariffPenaltyRelations.json")));
+                // A template is written only in place of a missing file.
+                foreach (var file in new[] { "tariffTimeRelations.json", "tariffPenaltyRelations.json" })
+                    Assert.Equal(missing.Contains(file), File.ReadAllText(Path.Combine(Front.DataPath, file)).Contains(Guid.Empty.ToString()));
                 Assert.Contains("Плагин тарификации не настроен и будет выключен!", front.Output);
             }
         }
@@ -67,7 +70,7 @@ namespace Tariffing.Tests
             using (var front = new Front().Start())
             {
                 var ordinary = front.OpenPrinted(1, "Бильярд");
-                var single = front.OpenPrinted(2, "Теннис");
+                var single = front.OpenPrinted(2, "Теннис + Кофе");
                 Front.StartedAgo(ordinary, 5 * 60);
                 Front.StartedAgo(single, 30);
 
@@ -131,6 +134,12 @@ namespace Tariffing.Tests
 
                 front.Host.CloseCafeSession();
                 Assert.Empty(restarted.GetAllOrders());
+
+                // A cache file that can't be read gives an empty cache that works.
+                File.WriteAllText(Path.Combine(Front.DataPath, "tariffingcache.json"), "{broken");
+                var afterBroken = new TariffingCache();
+                afterBroken.AddOrUpdate(order.Id, new TariffItem { GuestID = order.GuestList[0].Id, TariffGuid = order.ItemList[0].Id });
+                Assert.True(afterBroken.Contains(order.Id));
             }
         }
 

@@ -69,7 +69,10 @@ namespace LormeDor.iiko.Front.Tariffing
                 string jsonP = JsonConvert.SerializeObject(new List<TariffPenaltyRelation> { tariffPenaltyRelation }, Formatting.Indented);
                 var pathP = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), _tariffsPenaltyRelationFileName);
                 PluginContext.Log.Warn(pathP);
-                File.WriteAllText(pathP, jsonP);
+                if (!File.Exists(pathP))
+                {
+                    File.WriteAllText(pathP, jsonP);
+                }
                 var tariffTimeRelation = new TariffTimeRelation()
                 {
                     TariffMinutes = 0,
@@ -79,7 +82,10 @@ namespace LormeDor.iiko.Front.Tariffing
                 string jsonT = JsonConvert.SerializeObject(new List<TariffTimeRelation> { tariffTimeRelation }, Formatting.Indented);
                 var pathT = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), _tariffsTimeRelationFileName);
                 PluginContext.Log.Warn(pathT);
-                File.WriteAllText(pathT, jsonT);
+                if (!File.Exists(pathT))
+                {
+                    File.WriteAllText(pathT, jsonT);
+                }
                 throw ex;
             }
             catch (SerializationException ex)

@@ -43,6 +43,8 @@ namespace LormeDor.iiko.Front.Tariffing.Cache
                 catch (Exception exc)
                 {
                     PluginContext.Log.Error(exc.ToString());
+                    File.Delete(_cacheFilePath);
+                    _dictionary = new SerializableCache<Guid, List<TariffItem>>(_cacheFilePath);
                 }
             }
             else

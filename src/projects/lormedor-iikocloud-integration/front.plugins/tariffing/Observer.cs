@@ -343,7 +343,7 @@ namespace LormeDor.iiko.Front.Tariffing
                                             {
                                                 if (isFromTimer)
                                                 {
-                                                    operationService.PrintOrderItems(OperationServiceExtensions.GetCredentials(PluginContext.Operations), order, order.Items.Select(i => i as IOrderProductItem)
+                                                    operationService.PrintOrderItems(OperationServiceExtensions.GetCredentials(PluginContext.Operations), order, order.Items.OfType<IOrderProductItem>()
                                                                         .Where(w => w.Status == OrderItemStatus.Added && penaltyProduct.Id == w.Product.Id).ToList());
                                                     PluginContext.Log.Info($"Print '{penaltyProduct.Name}' tariffs added to order #{order.Number} ");
                                                 }
