@@ -127,10 +127,12 @@ namespace Tariffing.Tests
         {
             using (var front = new Front().Start())
             {
-                var order = front.OpenPrinted(1, "Бильярд");
+                var order = front.OpenPrinted(1, "Теннис");
+                Front.StartedAgo(order, 30);
+                front.Observer.ProcessAllOrders();
 
                 var restarted = new TariffingCache();
-                Assert.Equal(Cache.GetAllItems(order.Id).Single().DateTime, restarted.GetAllItems(order.Id).Single().DateTime);
+                Assert.Equal(Cache.GetAllItems(order.Id).Select(i => i.DateTime), restarted.GetAllItems(order.Id).Select(i => i.DateTime));
 
                 front.Host.CloseCafeSession();
                 Assert.Empty(restarted.GetAllOrders());

@@ -121,6 +121,7 @@ namespace LormeDor.iiko.Front.Tariffing.Cache
             
 
             _dictionary.KeyValuePair[orderId].Add(item);
+            _dictionary.AddOrUpdate(orderId, _dictionary.KeyValuePair[orderId]);
             
         }
 
