@@ -282,21 +282,21 @@ namespace LormeDor.iiko.Front.Tariffing
                             }
                             var curPenaltyItems = guestProducts.Where(i => i.Product.Id == _loader.TariffPenaltyRelation[tariff.Product.Id]);
                             var curPenaltyItem = curPenaltyItems.FirstOrDefault(i => i.Status == OrderItemStatus.Added);
-                            var canShouldRoundCount = (Convert.ToInt32(curPenaltyItems.Sum(i => i.Amount)) > 0 ?
-                                                      Convert.ToInt32(curPenaltyItems.Sum(i => i.Amount)) + 1 : 1) * tariffTime;
-                            var calculatedPenaltyCount = timeDif - canShouldRoundCount;
+                            var paidMinutes = (Convert.ToInt32(curPenaltyItems.Sum(i => i.Amount)) > 0 ?
+                                              Convert.ToInt32(curPenaltyItems.Sum(i => i.Amount)) + 1 : 1) * tariffTime;
+                            var overtimeMinutes = timeDif - paidMinutes;
                             int oneExtraIfNoPenalty = curPenaltyItem == null && _loader.SingleTarif.Contains(tariff.Product.Id) ? 1 : 0;
-                            var counterCount = calculatedPenaltyCount + oneExtraIfNoPenalty;
-                            if (counterCount <= 0)
+                            var penaltyMinutes = overtimeMinutes + oneExtraIfNoPenalty;
+                            if (penaltyMinutes <= 0)
                             {
-                                PluginContext.Log.Info($"Penalty minutes less than or equal {tariffTime} - '{counterCount}'");
+                                PluginContext.Log.Info($"Penalty minutes less than or equal {tariffTime} - '{penaltyMinutes}'");
                                 continue;
                             }
 
                             int finalPenaltySumm = 0;
-                            if (counterCount > 1)
+                            if (penaltyMinutes > 1)
                             {
-                                finalPenaltySumm = counterCount / tariffTime + (counterCount % tariffTime == 0 ? 0 : 1);
+                                finalPenaltySumm = penaltyMinutes / tariffTime + (penaltyMinutes % tariffTime == 0 ? 0 : 1);
                             }
                             else
                             {

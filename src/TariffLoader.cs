@@ -99,7 +99,7 @@ namespace LormeDor.iiko.Front.Tariffing
                 throw ex;
             }
 
-            if (!IsRightCofing())
+            if (!IsRightConfig())
             {
                 PluginContext.Operations.AddErrorMessage("Плагин тарификации не настроен и будет выключен! Отредактируйте конфигурационные файлы и перезапустите фронт", "Tariffing");
                 throw new SystemException("Config error!");
@@ -114,7 +114,7 @@ namespace LormeDor.iiko.Front.Tariffing
 
         public Dictionary<Guid, int> TariffTimeRelation => _tariffsTimeRelation;
 
-        private bool IsRightCofing()
+        private bool IsRightConfig()
         {
             if (_tariffs.Count > 0)
             {
@@ -192,9 +192,9 @@ namespace LormeDor.iiko.Front.Tariffing
                     continue;
                 }
 
-                if (_tariffsTimeRelation.TryGetValue(tarif.Id, out int TariffTime))
+                if (_tariffsTimeRelation.TryGetValue(tarif.Id, out int tariffTime))
                 {
-                    message += $"\tTariff time:'{TariffTime}'";
+                    message += $"\tTariff time:'{tariffTime}'";
                 }
                 else
                 {

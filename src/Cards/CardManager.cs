@@ -129,7 +129,7 @@ namespace LormeDor.iiko.Front.Tariffing.Cards
             try
             {
                 PluginContext.Log.Info(new string('*', 40));
-                var productId = CardModel.GetTatifByByCard(card);
+                var productId = CardModel.GetTariffByCard(card);
                 var editSession = PluginContext.Operations.CreateEditSession();
                 var table = PluginContext.Operations.GetTableById(tableId);
                 var stub = editSession.CreateOrder(new List<ITable>() { table }, null);

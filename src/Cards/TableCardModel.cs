@@ -42,7 +42,7 @@ namespace LormeDor.iiko.Front.Tariffing.Cards
 
         }
 
-        public Guid GetTatifByByCard(string card)
+        public Guid GetTariffByCard(string card)
         {
             return Halls.FirstOrDefault( hall => hall.Tables.Any(t => t.CardTrack == card)).DefaultTariffId;
         }
