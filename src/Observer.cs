@@ -248,8 +248,8 @@ namespace LormeDor.iiko.Front.Tariffing
                     foreach (IOrderGuestItem guest in order.Guests)
                     {
                         var guestProducts = order.Items
-                                .Where(i => i.Guest.Id == guest.Id && !i.Deleted && i is IOrderProductItem)
-                                .Select(i => i as IOrderProductItem).ToList();
+                                .Where(i => i.Guest.Id == guest.Id && !i.Deleted)
+                                .OfType<IOrderProductItem>().ToList();
                         var allTariffs = guestProducts.Where(i => addedItemId.HasValue && i.Id == addedItemId.Value ||
                                         i.Status != OrderItemStatus.Added &&
                                         _loader.Tariffs.SingleOrDefault(t => t.Id == i.Product.Id) != null

@@ -19,8 +19,7 @@ namespace LormeDor.iiko.Front.Tariffing
 
             try
             {
-                var cred = operationService.AuthenticateByPin(_pin);
-                return cred;
+                return operationService.AuthenticateByPin(_pin);
             }
             catch (AuthenticationException)
             {

@@ -18,7 +18,7 @@ namespace LormeDor.iiko.Front.Tariffing.Cards
     public class CardManager : IDisposable
     {
         private readonly string _filePath =
-            Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), $"CardNumers.json");
+            Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "CardNumers.json");
 
         private readonly CompositeDisposable _subs;
 
@@ -148,7 +148,7 @@ namespace LormeDor.iiko.Front.Tariffing.Cards
                 var tariffDesc = string.Empty;
                 if (productId != Guid.Empty)
                 {
-                    var item = order.Items.First(x => x is IOrderProductItem && (x as IOrderProductItem).Product.Id == productId);
+                    var item = order.Items.OfType<IOrderProductItem>().First(x => x.Product.Id == productId);
                     tariffName = " с тарифом '" + product.Name + "'";
                     tariffDesc = $"with tariff '{product.Name}'({productId}) item '{item.Id}'";
 
@@ -196,7 +196,6 @@ namespace LormeDor.iiko.Front.Tariffing.Cards
 
         private void UpdateTableCardModel()
         {
-            PluginContext.Operations.GetRestaurantSections();
             var iikoTableCardModel = new TableCardModel(PluginContext.Operations.GetRestaurantSections().Select(s =>
                     new Hall(s.Id, s.Name,
                         s.Tables.Select(t => new Table(t.Number, "", t.Id)).ToList(), Guid.Empty)).ToList());
